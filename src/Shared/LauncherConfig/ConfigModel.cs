@@ -1,0 +1,8 @@
+namespace Shared.LauncherConfig
+{
+    public sealed class ConfigModel
+    {
+        public string UpdatesURL { get; set; }
+        public string UpdateFilename { get; set; }
+    }
+}
