@@ -9,7 +9,7 @@ namespace Shared.Utils
         {
             string root = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory);
             string localPath = Path.GetFullPath(Path.Combine(root, path.Replace('/', Path.DirectorySeparatorChar)));
-            if (!localPath.StartsWith(root, StringComparison.Ordinal) || localPath.Length == root.Length)
+            if (!localPath.StartsWith(root, StringComparison.Ordinal))
                 throw new InvalidDataException("La ruta queda fuera de la carpeta del launcher: " + path);
             return localPath;
         }
