@@ -34,6 +34,9 @@ public sealed class OptionalUpdateServiceTests : IDisposable
     private void Serve(string path, string content) =>
         server.Responses[path] = new HttpResponseMessage { Content = new StringContent(content) };
 
+    private void ServeManifest(params UpdateFileInfo[] files) =>
+        Serve(ManifestPath, JsonConvert.SerializeObject(new UpdateManifest { FileList = files.ToList() }));
+
     private Task<bool> Apply(string url = "http://updates.test/game/", string filename = "update.json") =>
         new OptionalUpdateService(new HttpClient(server)).ApplyAsync(new ConfigModel { UpdatesURL = url, UpdateFilename = filename }, reports);
 
@@ -42,7 +45,7 @@ public sealed class OptionalUpdateServiceTests : IDisposable
     {
         Directory.CreateDirectory(Local(""));
         File.WriteAllText(Local("same.txt"), "al dia");
-        Serve(ManifestPath, JsonConvert.SerializeObject(new UpdateManifest { FileList = new List<UpdateFileInfo> { Entry("same.txt", "al dia"), Entry("sub dir/new.txt", "nuevo") } }));
+        ServeManifest(Entry("same.txt", "al dia"), Entry("sub dir/new.txt", "nuevo"));
         string download = "/game/FileList/" + dir + "/sub%20dir/new.txt";
         Serve(download, "nuevo");
 
@@ -79,8 +82,8 @@ public sealed class OptionalUpdateServiceTests : IDisposable
     [InlineData(null, null)]
     public async Task RejectsBadManifestsBeforeAnyDownload(string paths, string hash)
     {
-        Serve(ManifestPath, paths == null ? "{" : JsonConvert.SerializeObject(new UpdateManifest {
-            FileList = paths.Split('|').Select(p => new UpdateFileInfo { Path = p, Size = 1, Hash = hash ?? new string('a', 64) }).ToList() }));
+        if (paths == null) Serve(ManifestPath, "{");
+        else ServeManifest(paths.Split('|').Select(p => new UpdateFileInfo { Path = p, Size = 1, Hash = hash ?? new string('a', 64) }).ToArray());
         await Assert.ThrowsAsync<InvalidDataException>(() => Apply());
         Assert.Equal(new[] { ManifestPath }, server.Requests);
     }
@@ -93,7 +96,7 @@ public sealed class OptionalUpdateServiceTests : IDisposable
     {
         Directory.CreateDirectory(Local(""));
         File.WriteAllText(Local("old.txt"), "viejo");
-        Serve(ManifestPath, JsonConvert.SerializeObject(new UpdateManifest { FileList = new List<UpdateFileInfo> { Entry("old.txt", "nuevo") } }));
+        ServeManifest(Entry("old.txt", "nuevo"));
         Serve("/game/FileList/" + dir + "/old.txt", served);
 
         await Assert.ThrowsAsync<InvalidDataException>(() => Apply());
