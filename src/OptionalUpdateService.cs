@@ -26,7 +26,7 @@ namespace Launcher
         internal async Task<bool> ApplyAsync(ConfigModel config, IProgress<UpdateProgress> progress)
         {
             if (!Uri.TryCreate(config.UpdatesURL, UriKind.Absolute, out var baseUri) ||
-                baseUri.Scheme != Uri.UriSchemeHttps && baseUri.Scheme != Uri.UriSchemeHttp)
+                baseUri.Scheme != Uri.UriSchemeHttps && !(baseUri.Scheme == Uri.UriSchemeHttp && baseUri.IsLoopback))
                 throw new InvalidDataException("La dirección de actualizaciones no es válida.");
             if (!Uri.TryCreate(baseUri, config.UpdateFilename, out var manifestUri) ||
                 manifestUri.Scheme != baseUri.Scheme || manifestUri.Authority != baseUri.Authority)

@@ -37,7 +37,7 @@ public sealed class OptionalUpdateServiceTests : IDisposable
     private void ServeManifest(params UpdateFileInfo[] files) =>
         Serve(ManifestPath, JsonConvert.SerializeObject(new UpdateManifest { FileList = files.ToList() }));
 
-    private Task<bool> Apply(string url = "http://updates.test/game/", string filename = "update.json") =>
+    private Task<bool> Apply(string url = "https://updates.test/game/", string filename = "update.json") =>
         new OptionalUpdateService(new HttpClient(server)).ApplyAsync(new ConfigModel { UpdatesURL = url, UpdateFilename = filename }, reports);
 
     [Fact]
@@ -67,7 +67,8 @@ public sealed class OptionalUpdateServiceTests : IDisposable
 
     [Theory]
     [InlineData("ftp://updates.test/game/", "update.json")]
-    [InlineData("http://updates.test/game/", "http://other.test/update.json")]
+    [InlineData("http://updates.test/game/", "update.json")]
+    [InlineData("https://updates.test/game/", "https://other.test/update.json")]
     public async Task RejectsAddressesOutsideTheUpdateServer(string url, string filename)
     {
         await Assert.ThrowsAsync<InvalidDataException>(() => Apply(url, filename));
